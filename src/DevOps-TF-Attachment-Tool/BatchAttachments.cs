@@ -5,6 +5,8 @@ using Microsoft.VisualStudio.Services.Common;
 using Microsoft.VisualStudio.Services.WebApi;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models;
+using Microsoft.VisualStudio.Services.WebApi.Patch;
+using Microsoft.VisualStudio.Services.WebApi.Patch.Json;
 
 namespace DevOpsBatchAttachmentTool
 {
@@ -36,7 +38,7 @@ namespace DevOpsBatchAttachmentTool
                         //prefix replaced for file assignation to user story
                         var fileLocation = source.Replace(parentDir, "");
 
-                        string indentifyWorkItemId = fileLocation.TrimStart('\\').Split('\\')[0];
+                        string indentifyWorkItemId = fileLocation.TrimStart(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar)[0];
                         //check if valid number
                         if (int.TryParse(indentifyWorkItemId, out var workItemIdNumber))
                         {
@@ -44,7 +46,7 @@ namespace DevOpsBatchAttachmentTool
                             try
                             {
                                 var temporaryWorkItem =
-                                    _witClient.GetWorkItemAsync(workItemIdNumber).GetAwaiter().GetResult();
+                                    _witClient.GetWorkItemAsync(workItemIdNumber, expand: WorkItemExpand.Relations).GetAwaiter().GetResult();
 
                                 if (temporaryWorkItem.Relations == null)
                                 {
@@ -68,7 +70,7 @@ namespace DevOpsBatchAttachmentTool
                             catch (VssServiceException ex)
                             {
 
-                                if (ex.ToString().Contains("TF401019: The Git repository with name or identifier"))
+                                if (ex.ToString().Contains("TF401232"))
                                 {
                                     Console.WriteLine("no matching Id, skip");
                                     _cQdbidNotFound.Add(indentifyWorkItemId);
@@ -102,6 +104,28 @@ namespace DevOpsBatchAttachmentTool
                     }
                 }
             }
+        }
+
+        public void UploadAttachment(string source)
+        {
+            //work item id is the name of the folder that holds the file
+            var workItemId = int.Parse(new DirectoryInfo(Path.GetDirectoryName(source)).Name);
+            AttachmentReference attachment;
+            using (var uploadStream = File.OpenRead(source))
+            {
+                attachment = _witClient.CreateAttachmentAsync(uploadStream, Path.GetFileName(source)).GetAwaiter().GetResult();
+            }
+
+            var patchDocument = new JsonPatchDocument
+            {
+                new JsonPatchOperation
+                {
+                    Operation = Operation.Add,
+                    Path = "/relations/-",
+                    Value = new WorkItemRelation { Rel = "AttachedFile", Url = attachment.Url }
+                }
+            };
+            _witClient.UpdateWorkItemAsync(patchDocument, workItemId).GetAwaiter().GetResult();
         }
     }
 }
