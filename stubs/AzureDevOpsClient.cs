@@ -1,6 +1,5 @@
-// Stand-in for the Azure DevOps client packages (Microsoft.TeamFoundationServer.Client and
-// Microsoft.VisualStudio.Services.Client), which the package registry here does not serve.
-// It holds only the members the tool calls, and speaks the work item REST API over HTTP.
+// Stand-in for the Azure DevOps client packages (not served here): the members the tool calls,
+// over the work item REST API.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -83,6 +82,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models
     {
         public string Rel { get; set; }
         public string Url { get; set; }
+        public IDictionary<string, object> Attributes { get; set; }
     }
 
     public class AttachmentReference
@@ -95,7 +95,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi
 {
     public class WorkItemTrackingHttpClient
     {
-        private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+        private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
         private readonly HttpClient _http = new HttpClient();
         private readonly string _apis;
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.VisualStudio.Services.Common;
 using Microsoft.VisualStudio.Services.WebApi;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi;
@@ -36,7 +37,7 @@ namespace DevOpsBatchAttachmentTool
                     {
                         var parentDir = dirName.Parent.ToString();
                         //prefix replaced for file assignation to user story
-                        var fileLocation = source.Replace(parentDir, "");
+                        var fileLocation = Path.GetFullPath(source).Replace(parentDir, "");
 
                         string indentifyWorkItemId = fileLocation.TrimStart(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar)[0];
                         //check if valid number
@@ -55,7 +56,7 @@ namespace DevOpsBatchAttachmentTool
                                     return;
                                 }
 
-                                if (temporaryWorkItem.Relations.Count == 0)
+                                if (!temporaryWorkItem.Relations.Any(r => r.Rel == "AttachedFile" && r.Attributes["name"].ToString() == Path.GetFileName(source)))
                                 {
                                     Console.WriteLine("Attaching...");
                                     UploadAttachment(source);
@@ -77,6 +78,7 @@ namespace DevOpsBatchAttachmentTool
                                 }
                                 else
                                 {
+                                    Console.WriteLine(ex.Message);
                                     Environment.Exit(1);
                                 }
                             }

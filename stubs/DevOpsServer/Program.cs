@@ -1,6 +1,5 @@
-// Stand-in for an Azure DevOps server, for trying the tool here: it keeps the work items given on
-// its command line, the uploads and the added relations in memory, and answers the three work item
-// REST calls the tool makes. It checks no token.
+// Stand-in for an Azure DevOps server: keeps the work items named on its command line, upload
+// names and relations in memory, and answers the tool's three REST calls. It checks no token.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +21,7 @@ namespace DevOpsServer
         public static async Task Serve(string[] args)
         {
             var workItems = args.Skip(1).ToDictionary(int.Parse, id => new JsonArray());
-            var attachments = new Dictionary<string, byte[]>();
+            var attachments = new Dictionary<string, string>();
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://localhost:{args[0]}/");
             listener.Start();
@@ -37,10 +36,10 @@ namespace DevOpsServer
                 JsonNode answer;
                 if (request.HttpMethod == "POST" && path.EndsWith("/_apis/wit/attachments"))
                 {
-                    var id = Guid.NewGuid().ToString();
-                    attachments[id] = body.ToArray();
-                    answer = new JsonObject { ["id"] = id, ["url"] = $"{request.Url.GetLeftPart(UriPartial.Authority)}{path}/{id}" };
-                    Console.WriteLine("Stored upload {0} ({1} bytes)", request.QueryString["fileName"], body.Length);
+                    var url = $"{request.Url.GetLeftPart(UriPartial.Authority)}{path}/{Guid.NewGuid()}";
+                    attachments[url] = request.QueryString["fileName"];
+                    answer = new JsonObject { ["url"] = url };
+                    Console.WriteLine("Stored upload {0} ({1} bytes)", attachments[url], body.Length);
                 }
                 else if (path.Contains("/_apis/wit/workitems/") && int.TryParse(path.Split('/').Last(), out var id)
                          && workItems.TryGetValue(id, out var relations))
@@ -48,8 +47,9 @@ namespace DevOpsServer
                     if (request.HttpMethod == "PATCH")
                     {
                         foreach (var operation in JsonNode.Parse(Encoding.UTF8.GetString(body.ToArray())).AsArray()
-                                     .Where(o => (string)o["op"] == "add" && (string)o["path"] == "/relations/-"))
+                                     .Where(o => (string)o["path"] == "/relations/-"))
                         {
+                            operation["value"]["attributes"] = new JsonObject { ["name"] = attachments[(string)operation["value"]["url"]] };
                             relations.Add(operation["value"].DeepClone());
                             Console.WriteLine("Work item {0}: added relation to {1}", id, operation["value"]["url"]);
                         }

@@ -13,7 +13,7 @@ namespace DevOpsBatchAttachmentTool.Tests
         public void AttachesEachFileToItsWorkItemOnceAndListsUnknownIds()
         {
             var items = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "items");
-            foreach (var file in new[] { "101/spec.pdf", "102/log.txt", "999/x.txt", "notes/n.txt" })
+            foreach (var file in new[] { "101/spec.pdf", "101/plan.txt", "102/log.txt", "999/x.txt", "notes/n.txt" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(items, file)));
                 File.WriteAllText(Path.Combine(items, file), file);
@@ -24,24 +24,24 @@ namespace DevOpsBatchAttachmentTool.Tests
             probe.Stop();
             _ = DevOpsServer.Program.Serve(new[] { port.ToString(), "101", "102" });
 
-            string Run()
+            string Run(string folder)
             {
                 var report = new StringWriter();
-                Console.SetIn(new StringReader($"{items}\nhttp://localhost:{port}/\ntoken\n"));
+                Console.SetIn(new StringReader($"{folder}\nhttp://localhost:{port}/\ntoken\n"));
                 Console.SetOut(report);
                 Program.Main(new string[0]);
                 return report.ToString();
             }
 
-            var first = Run();
-            Assert.Equal(2, Regex.Matches(first, "Attaching...").Count);
-            Assert.Contains("Total Files   : 2", first);
+            var first = Run(items);
+            Assert.Equal(3, Regex.Matches(first, "Attaching...").Count);
+            Assert.Contains("Total Files   : 3", first);
             Assert.Contains("Cannot attach (1) file(s):", first);
             Assert.Contains("File location: 999", first);
 
-            var second = Run();
+            var second = Run(Path.GetRelativePath(".", items));
             Assert.DoesNotContain("Attaching...", second);
-            Assert.Equal(2, Regex.Matches(second, "Skipped already attached file...").Count);
+            Assert.Equal(3, Regex.Matches(second, "Skipped already attached file...").Count);
         }
     }
 }
