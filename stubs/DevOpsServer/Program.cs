@@ -55,7 +55,7 @@ namespace DevOpsServer
                         }
                     }
                     answer = new JsonObject { ["id"] = id };
-                    if (request.HttpMethod == "PATCH" || request.QueryString["$expand"] == "Relations")
+                    if (request.QueryString["$expand"] == "Relations")
                     {
                         answer["relations"] = relations.DeepClone();
                     }
