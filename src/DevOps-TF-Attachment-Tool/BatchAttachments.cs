@@ -20,7 +20,7 @@ namespace DevOpsBatchAttachmentTool
         public int TotalFiles {get;set;}
         public int AttachedItemCount { get; set; }
         public static WorkItemTrackingHttpClient _witClient { get; set; }
-        public HashSet<string> _cQdbidNotFound;
+        public HashSet<string> _workItemIdsNotFound;
 
         public void MatchWorkItem(string source)
         {
@@ -52,7 +52,7 @@ namespace DevOpsBatchAttachmentTool
                                 if (temporaryWorkItem.Relations == null)
                                 {
                                     Console.WriteLine("Batch Attachments: targeted work item relations are not accessible due to permission or invalid target work item type, don't apply attachment.");
-                                    _cQdbidNotFound.Add(temporaryWorkItem.Id.ToString());
+                                    _workItemIdsNotFound.Add(temporaryWorkItem.Id.ToString());
                                     return;
                                 }
 
@@ -74,7 +74,7 @@ namespace DevOpsBatchAttachmentTool
                                 if (ex.ToString().Contains("TF401232"))
                                 {
                                     Console.WriteLine("no matching Id, skip");
-                                    _cQdbidNotFound.Add(indentifyWorkItemId);
+                                    _workItemIdsNotFound.Add(indentifyWorkItemId);
                                 }
                                 else
                                 {

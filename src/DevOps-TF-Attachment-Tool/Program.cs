@@ -41,17 +41,17 @@ namespace DevOpsBatchAttachmentTool
                     new VssConnection(new Uri(iterations._url), new VssBasicCredential(string.Empty, iterations._personalAccessToken));
                BatchAttachments._witClient = BatchAttachments._connection.GetClient<WorkItemTrackingHttpClient>();
 
-               iterations._cQdbidNotFound = new HashSet<string>();
+               iterations._workItemIdsNotFound = new HashSet<string>();
 
                
                iterations.MatchWorkItem(iterations._source);
                               
                //show total files
                Console.WriteLine("Total Files   : " + iterations.AttachedItemCount);
-               Console.WriteLine("\nCannot attach ({0}) file(s):", iterations._cQdbidNotFound.Count);
+               Console.WriteLine("\nCannot attach ({0}) file(s):", iterations._workItemIdsNotFound.Count);
                Console.WriteLine("===============================");
 
-               foreach (var element in iterations._cQdbidNotFound)
+               foreach (var element in iterations._workItemIdsNotFound)
                {
                     Console.WriteLine("File location: {0}", element);
                }
